@@ -101,10 +101,10 @@ namespace GarreLin.Tests
             Assert.Equal("The update download is incomplete or damaged.", Assert.Throws<InvalidDataException>(() => updater.Run(damaged)).Message);
 
             // The publisher only packs real folders, so this archive and its record are made here.
-            string escape = Path.Combine(service.Root, "escape");
+            string escape = Path.Combine(service.Root, "escape"), package = Path.Combine(escape, "Cydanor-2-Win64.zip");
             Directory.CreateDirectory(escape);
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(escape, "Cydanor-2-Win64.zip"), ZipArchiveMode.Create)) zip.CreateEntry("../escape.txt");
-            Release release = new Release { build = 2, name = "Escape", bytes = new FileInfo(Path.Combine(escape, "Cydanor-2-Win64.zip")).Length, archiveHash = Release.FileDigest(Path.Combine(escape, "Cydanor-2-Win64.zip")), gameHash = new string('0', 64) };
+            using (ZipArchive zip = ZipFile.Open(package, ZipArchiveMode.Create)) zip.CreateEntry("../escape.txt");
+            Release release = new Release { build = 2, name = "Escape", bytes = new FileInfo(package).Length, archiveHash = Release.FileDigest(package), gameHash = new string('0', 64) };
             release.signature = Convert.ToBase64String(Service.Run("openssl", "dgst -sha256 -sign \"" + Path.Combine(Service.UpdateService, "signing-key.pem") + "\"", release.SignedBytes()));
             File.WriteAllBytes(Path.Combine(escape, "latest.json"), release.Encode());
             Assert.Equal("Invalid update path.", Assert.Throws<InvalidDataException>(() => updater.Run("https://localhost:8443/escape/")).Message);
