@@ -228,9 +228,11 @@ namespace GarreLin
                         // Written as Length > limit - expanded so the running total cannot
                         // overflow; total unpacked size is capped at 8 GiB.
                         if(zipEntry.Length>limit-expanded||entries>50000) throw new InvalidDataException("Game archive exceeds installation limits.");
-                        // Overwrite is false, so duplicate entry names throw and abort the
-                        // install.
-                        expanded+=zipEntry.Length; string destination=Release.SafePath(game,zipEntry.FullName); Directory.CreateDirectory(Path.GetDirectoryName(destination)); zipEntry.ExtractToFile(destination, false);
+                        // A folder entry, as many zip tools write, ends in a slash and only
+                        // creates its folder. Overwrite is false, so duplicate file entries throw
+                        // and abort the install.
+                        bool folderEntry=zipEntry.FullName.EndsWith("/",StringComparison.Ordinal);
+                        expanded+=zipEntry.Length; string destination=Release.SafePath(game,folderEntry?zipEntry.FullName.Remove(zipEntry.FullName.Length-1):zipEntry.FullName); Directory.CreateDirectory(folderEntry?destination:Path.GetDirectoryName(destination)); if(!folderEntry) zipEntry.ExtractToFile(destination, false);
                         Progress("Installing "+release.name,78+17*++entries/package.Entries.Count);
                     }
                 }

@@ -23,13 +23,15 @@ namespace GarreLin.Tests
         private string[] Builds { get { return Directory.GetDirectories(Path.Combine(home, "builds")).Select(Path.GetFileName).OrderBy(b => b).ToArray(); } }
 
         /// <summary>
-        /// Publishes a one-file game, whose content differs per folder and build, into a folder of
-        /// the service and returns that folder's address.
+        /// Publishes a one-file game, whose content differs per folder and build, with an empty Data
+        /// folder, which the archive holds as a folder entry, into a folder of the service and
+        /// returns that folder's address.
         /// </summary>
         private string Publish(string folder, long build)
         {
             string game = Service.Temp();
             File.WriteAllText(Path.Combine(game, "Cydanor.exe"), folder + " " + build);
+            Directory.CreateDirectory(Path.Combine(game, "Data"));
             service.Publish(game, build, "Build " + build, Path.Combine(service.Root, folder));
             return "https://localhost:8443/" + folder + "/";
         }
@@ -43,6 +45,7 @@ namespace GarreLin.Tests
             Assert.Equal(1, updater.Installed.build);
             string first = Active;
             Assert.Equal(Path.Combine(home, "builds", first, "Game"), updater.Game);
+            Assert.True(Directory.Exists(Path.Combine(updater.Game, "Data")));
             updater.Run(address);
             Assert.Equal(new[] { first }, Builds);
             Publish("newer", 2);

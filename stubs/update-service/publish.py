@@ -13,7 +13,9 @@ digest = lambda data: hashlib.sha256(data).hexdigest().upper()
 read = lambda path: open(path, "rb").read()
 os.makedirs(release, exist_ok=True)
 archive = os.path.join(release, "Cydanor-%d-Win64.zip" % build)
+# Each subfolder gets its own folder entry first, as common zip tools write them.
 with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as package:
+    for d in sorted(os.path.relpath(d, game) for d, _, _ in os.walk(game) if d != game): package.write(os.path.join(game, d), d)
     for f in files: package.write(os.path.join(game, f), f)
 record = {"build": build, "name": name, "bytes": os.path.getsize(archive), "archiveHash": digest(read(archive)),
           "gameHash": digest("".join("%s %s\n" % (digest(read(os.path.join(game, f))), f) for f in files).encode("utf-8"))}
