@@ -48,9 +48,9 @@ namespace GarreLin {
     try {
      // Replaces the process-wide protocol set for all later HTTPS requests with TLS 1.2 alone.
      ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-     string home = AppDomain.CurrentDomain.BaseDirectory;
-     string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cydanor", "Highwater");
-     using (Window f = new Window(folder, home)) Application.Run(f);
+     string bundle = AppDomain.CurrentDomain.BaseDirectory;
+     string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cydanor", "Highwater");
+     using (Window window = new Window(home, bundle)) Application.Run(window);
     } catch (Exception exception) {
      // Reached for exceptions that escape form construction or the message loop, such as a missing
      // embedded resource.
@@ -63,10 +63,10 @@ namespace GarreLin {
   static readonly Color Gold = Color.FromArgb(232, 198, 132);
   static readonly Color White = Color.FromArgb(245, 239, 222);
   static readonly Color Aqua = Color.FromArgb(134, 219, 206);
-  readonly Updater app;
-  readonly Button online;
+  readonly Updater updater;
+  readonly Button play;
   readonly Button check;
-  readonly Button source;
+  readonly Button logs;
   readonly Bitmap backdrop;
   bool ready;
   string address;
@@ -75,8 +75,8 @@ namespace GarreLin {
   string caption = "Checking for updates";
   string detail = "HIGHWATER   /   WINDOWS";
 
-  public Window(string home, string folder) {
-   app = new Updater(home, folder, Progress);
+  public Window(string home, string bundle) {
+   updater = new Updater(home, bundle, Progress);
    Text = "Cydanor   /   Highwater";
    StartPosition = FormStartPosition.CenterScreen;
    FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -92,16 +92,16 @@ namespace GarreLin {
    // The update record address comes from an embedded resource, trimmed of surrounding whitespace,
    // and is reused on every check.
    using (StreamReader reader = new StreamReader(assembly.GetManifestResourceStream("updates.txt"))) address = reader.ReadToEnd().Trim();
-   online = ActionButton("Play", 36, 451, 248, 57, true);
+   play = ActionButton("Play", 36, 451, 248, 57, true);
    check = ActionButton("Check again", 662, 455, 170, 49, false);
-   source = ActionButton("Open logs", 655, 516, 180, 31, false);
-   source.FlatAppearance.BorderSize = 0;
-   source.Font = new Font("Segoe UI", 9F);
-   source.BackColor = Ink;
-   source.ForeColor = Aqua;
-   online.Click += delegate { RunGame(); };
+   logs = ActionButton("Open logs", 655, 516, 180, 31, false);
+   logs.FlatAppearance.BorderSize = 0;
+   logs.Font = new Font("Segoe UI", 9F);
+   logs.BackColor = Ink;
+   logs.ForeColor = Aqua;
+   play.Click += delegate { RunGame(); };
    check.Click += delegate { Check(); };
-   source.Click += delegate { Process.Start("explorer.exe", "\"" + app.Home + "\""); };
+   logs.Click += delegate { Process.Start("explorer.exe", "\"" + updater.Home + "\""); };
    // While a check or game session runs, a user close is cancelled and the window is minimized
    // instead. Closes for other reasons, such as Windows shutdown, go ahead.
    FormClosing += delegate(object sender, FormClosingEventArgs e) {
@@ -176,7 +176,7 @@ namespace GarreLin {
   }
 
   void Progress(string message, int value) {
-   // Worker threads call this through the Updater callback and game.Run. BeginInvoke posts the
+   // Worker threads call this through the Updater callback and session.Run. BeginInvoke posts the
    // same call to the UI thread without waiting for it.
    if (InvokeRequired) { BeginInvoke(new Action<string, int>(Progress), message, value); return; }
    caption = message;
@@ -187,8 +187,8 @@ namespace GarreLin {
   void State(bool running) {
    busy = running;
    // Play is enabled only when idle, the last check succeeded and the Updater reports a game.
-   online.Enabled = !busy && ready && app.Game != null;
-   source.Enabled = check.Enabled = !busy;
+   play.Enabled = !busy && ready && updater.Game != null;
+   logs.Enabled = check.Enabled = !busy;
    Invalidate();
   }
 
@@ -204,32 +204,32 @@ namespace GarreLin {
    ready = false;
    detail = "ONLINE UPDATE CHECK";
    try {
-    await Task.Run(() => app.Run(address));
+    await Task.Run(() => updater.Run(address));
     ready = true;
-    Progress(app.Notice, 100);
+    Progress(updater.Notice, 100);
    } catch (Exception exception) {
-    app.Record("Update: " + exception.Message);
+    updater.Record("Update: " + exception.Message);
     // The message depends on whether any install is known to the Updater.
-    Progress(app.Installed == null ? "Update unavailable. Check your connection and try again." : "Update failed. Your previous install is intact. Please retry.", 0);
+    Progress(updater.Installed == null ? "Update unavailable. Check your connection and try again." : "Update failed. Your previous install is intact. Please retry.", 0);
    }
    // Recomputed after both success and failure, so the detail line matches the current install.
-   detail = app.Installed == null ? "NO GAME INSTALLED" : "INSTALLED    /    " + app.Installed.Label;
+   detail = updater.Installed == null ? "NO GAME INSTALLED" : "INSTALLED    /    " + updater.Installed.Label;
    State(false);
   }
 
   async void RunGame() {
    // Same conditions as the Play button's enabled state, so the method is safe to call even if the
    // button state is stale.
-   if (busy || !ready || app.Game == null) return;
+   if (busy || !ready || updater.Game == null) return;
    State(true);
-   GameSession game = new GameSession(app.Game, app.Home);
+   GameSession session = new GameSession(updater.Game, updater.Home);
    try {
     // The window stays minimized while the session runs and is restored in finally.
     WindowState = FormWindowState.Minimized;
-    await Task.Run(() => game.Run(Progress));
-    Progress(app.Notice ?? "Ready", 100);
+    await Task.Run(() => session.Run(Progress));
+    Progress(updater.Notice ?? "Ready", 100);
    } catch (Exception exception) {
-    app.Record("Play: " + exception.Message);
+    updater.Record("Play: " + exception.Message);
     // IOException messages are shown as they are. Other failures get a generic text.
     Progress(exception is IOException ? exception.Message : "Could not start Cydanor. Check the launcher log.", 100);
    } finally {
