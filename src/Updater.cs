@@ -231,8 +231,9 @@ namespace GarreLin
                         // A folder entry, as many zip tools write, ends in a slash and only
                         // creates its folder. Overwrite is false, so duplicate file entries throw
                         // and abort the install.
-                        bool folderEntry=zipEntry.FullName.EndsWith("/",StringComparison.Ordinal);
-                        expanded+=zipEntry.Length; string destination=Release.SafePath(game,folderEntry?zipEntry.FullName.Remove(zipEntry.FullName.Length-1):zipEntry.FullName); Directory.CreateDirectory(folderEntry?destination:Path.GetDirectoryName(destination)); if(!folderEntry) zipEntry.ExtractToFile(destination, false);
+                        expanded+=zipEntry.Length;
+                        if(zipEntry.FullName.EndsWith("/",StringComparison.Ordinal)) Directory.CreateDirectory(Release.SafePath(game,zipEntry.FullName.Remove(zipEntry.FullName.Length-1)));
+                        else { string destination=Release.SafePath(game,zipEntry.FullName); Directory.CreateDirectory(Path.GetDirectoryName(destination)); zipEntry.ExtractToFile(destination, false); }
                         Progress("Installing "+release.name,78+17*++entries/package.Entries.Count);
                     }
                 }
